@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text;
+using System.Threading;
 using System.Windows.Forms;
 using InterceptorInstallActions;
 using Microsoft.Win32;
@@ -39,7 +40,7 @@ namespace InterceptorInstallActions.Tests
         public void Dispose()
         {
             Directory.Delete(Dir, true);
-            foreach (string key in new[] { @"Software\Agilent", Run, Profiles })
+            foreach (string key in new[] { @"Software\Agilent", @"Software\RegImportTest", Run, Profiles })
             {
                 Registry.LocalMachine.DeleteSubKeyTree(key, false);
             }
@@ -160,6 +161,34 @@ namespace InterceptorInstallActions.Tests
             Assert.Contains("!!!! Installer Customization Error !!!!!", log);
             Assert.Contains("msi location is currently being executed from: " + Dir + "/missing/", log);
             Assert.Contains(" COPY: " + Path.Combine("C:\\temp\\TranslatorInstall", "Modules"), log);
+        }
+
+        [Fact]
+        public void InstallAddsFirewallException()
+        {
+            string log = Install("NOGUI", "1");
+
+            Assert.Contains("netsh.exe firewall add allowedprogram program = \"" + Target + "Agilent.Translator.exe\" name = \"Agilent Translator Framework\" mode = ENABLE profile = ALL", log);
+            Assert.Contains("Exit code: 0", log);
+        }
+
+        [Fact]
+        public void InstallImportsCustomRegistryFiles()
+        {
+            Write(Msi + "Registry/custom.reg", "Windows Registry Editor Version 5.00\r\n\r\n[HKEY_LOCAL_MACHINE\\Software\\RegImportTest]\r\n" +
+                "\"Path\"=\"C:\\\\Data \\\"new\\\"\"\r\n@=\"default\"\r\n\"Count\"=dword:0000002a\r\n", Encoding.Unicode);
+
+            Install("NOGUI", "1");
+
+            // reg.exe runs in its own process that Install does not wait for.
+            string values = Path.Combine(Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH"), "LocalMachine/software/regimporttest/values.xml");
+            for (int i = 0; i < 50 && !(File.Exists(values) && File.ReadAllText(values).Contains("</values>")); i++)
+            {
+                Thread.Sleep(100);
+            }
+            Assert.Equal("C:\\Data \"new\"", Value(Registry.LocalMachine, @"Software\RegImportTest", "Path"));
+            Assert.Equal("default", Value(Registry.LocalMachine, @"Software\RegImportTest", null));
+            Assert.Equal(42, Value(Registry.LocalMachine, @"Software\RegImportTest", "Count"));
         }
 
         void AddProfile(string sid, string path, string runValue)
