@@ -359,13 +359,13 @@ namespace InterceptorInstallActions
                         "part of the installer runs under the system account instead of the interactive account " +
                         "and the login credentials do not exist.\r\n\r\nTo correct this " +
                         "problem, copy the customization folders from " + msiFolder + " to " +
-                        "C:\\temp\\TranslatorInstall and press OK to proceed.";
+                        targetFolder + "TranslatorInstall and press OK to proceed.";
                     if (!nogui)
                     {
                         MessageBox.Show(msg2, "Translator Framework Customizations");
                     }
                 
-                    msiFolder = "C:\\temp\\TranslatorInstall";
+                    msiFolder = targetFolder + "TranslatorInstall";
                 }
 
                 try

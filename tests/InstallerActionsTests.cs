@@ -154,13 +154,15 @@ namespace InterceptorInstallActions.Tests
         }
 
         [Fact]
-        public void InstallFromMissingMsiFolderFallsBackToLocalCopy()
+        public void InstallFromMissingMsiFolderFallsBackToCopyInTargetFolder()
         {
+            Write(Target + "TranslatorInstall/Modules/mod.dll", "local module");
+
             string log = Install("NOGUI", "1", "MsiFolder", Dir + "/missing/");
 
             Assert.Contains("!!!! Installer Customization Error !!!!!", log);
             Assert.Contains("msi location is currently being executed from: " + Dir + "/missing/", log);
-            Assert.Contains(" COPY: " + Path.Combine("C:\\temp\\TranslatorInstall", "Modules"), log);
+            Assert.Equal("local module", File.ReadAllText(Target + "Modules/mod.dll"));
         }
 
         [Fact]
