@@ -67,7 +67,7 @@ namespace InterceptorInstallActions
                     //Extract Machine Config File Path
                     var machineConfigFilePath = val.Substring(configFileStart, configFileEnd - configFileStart).Trim(new char[] { '\"' });
                     log.WriteLine(string.Format("Config File Path {0}", machineConfigFilePath));
-                    if (!new FileInfo(machineConfigFilePath).Exists) { log.WriteLine("Machine scpi config file is empty.  Exit!"); return; }
+                    if (!new FileInfo(machineConfigFilePath).Exists) { log.WriteLine("Machine scpi config file is empty.  Exit!"); retVal = false; return; }
                     var usersFilesPathStart = machineConfigFilePath.IndexOf(USERSFILESPATH);
                     var usersPathEnd = machineConfigFilePath.IndexOf(USERSDATAROOT);
                     var lastUserPath = machineConfigFilePath.Substring(0, usersPathEnd - 1).Trim(new char[] { '\"' });
@@ -116,6 +116,7 @@ namespace InterceptorInstallActions
                     }
                     catch (System.Exception ex)
                     {
+                        retVal = false;
                         log.WriteLine(string.Format("Exception: {0}", ex.Message));
                     }
                 }
@@ -270,9 +271,9 @@ namespace InterceptorInstallActions
                     customActionLogFile.WriteLine("Exit code: " + p.ExitCode);
                     customActionLogFile.WriteLine("Exit success: " + procOK.ToString());
                 }
-                catch 
+                catch (Exception ex)
                 {
-                    //no error handling here.  This is no-op if the interceptor isn't installed.
+                    customActionLogFile.WriteLine("!!! Error recording the install or creating the firewall exception: " + ex.Message);
                 }
                 //Set the IO adaptor entry used by the Translator.
                 try
@@ -437,7 +438,7 @@ namespace InterceptorInstallActions
 
                                 DirectoryInfo curUserStartupDir = new DirectoryInfo(Environment.GetFolderPath(Environment.SpecialFolder.Startup));
                                 customActionLogFile.WriteLine("Startup folder for Current User: " + curUserStartupDir.FullName);
-                                string shortcutPathActiveUserProfile = System.IO.Path.Combine(curUserStartupDir.Parent.Parent.Parent.Parent.FullName, @"All Users\Start Menu\Programs\Startup");
+                                string shortcutPathActiveUserProfile = Environment.GetFolderPath(Environment.SpecialFolder.CommonStartup);
                                 customActionLogFile.WriteLine("Startup folder for All Users: " + shortcutPathActiveUserProfile);
                                 var linkPath = System.IO.Path.Combine(shortcutPathActiveUserProfile, "Agilent Translator Framework.lnk");
                                 customActionLogFile.WriteLine("Startup shortcut link path: " + linkPath);
