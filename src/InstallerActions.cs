@@ -68,7 +68,6 @@ namespace InterceptorInstallActions
                     var machineConfigFilePath = val.Substring(configFileStart, configFileEnd - configFileStart).Trim(new char[] { '\"' });
                     log.WriteLine(string.Format("Config File Path {0}", machineConfigFilePath));
                     if (!new FileInfo(machineConfigFilePath).Exists) { log.WriteLine("Machine scpi config file is empty.  Exit!"); retVal = false; return; }
-                    var usersFilesPathStart = machineConfigFilePath.IndexOf(USERSFILESPATH);
                     var usersPathEnd = machineConfigFilePath.IndexOf(USERSDATAROOT);
                     var lastUserPath = machineConfigFilePath.Substring(0, usersPathEnd - 1).Trim(new char[] { '\"' });
                     log.WriteLine(string.Format("Last user path {0}", lastUserPath));
@@ -211,8 +210,8 @@ namespace InterceptorInstallActions
                         //NOSTARTMENUICON installation of the translator framework results in the framework GUI being configured to never automatically execute both 
                         //    on windows startup and when clicking the start menu icon.
                         var translatorGui = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(TRANSLATORREGISTRYROOT + "\\GUI\\SupressPrompts");
-                        translatorGui.SetValue("SetDefaultConfigOnExit", (int)1, RegistryValueKind.DWord);
-                        translatorGui.SetValue(null, (int)1, RegistryValueKind.DWord);
+                        translatorGui.SetValue("SetDefaultConfigOnExit", 1, RegistryValueKind.DWord);
+                        translatorGui.SetValue(null, 1, RegistryValueKind.DWord);
 
                         if (fullUpInstall)
                         {
@@ -604,7 +603,6 @@ namespace InterceptorInstallActions
         private void ShowContext(string where)
         {
              StringBuilder sb = new StringBuilder();
-             System.Collections.Specialized.StringDictionary parms = Context.Parameters;
              sb.Append("From " + where + "\n");
              if (Context.Parameters.Count > 0)
              {
