@@ -36,9 +36,9 @@ namespace InterceptorInstallActions
             bool retVal = true;
             string logFile = string.Format("migration.log_{0}", currentTime.ToFileTime());
 
-            DirectoryInfo fi = new DirectoryInfo(logPath);
-            if (!fi.Exists) { Directory.CreateDirectory(fi.FullName); }
-            using (StreamWriter log = File.CreateText(Path.Combine(fi.FullName, logFile)))
+            DirectoryInfo logDir = new DirectoryInfo(logPath);
+            if (!logDir.Exists) { Directory.CreateDirectory(logDir.FullName); }
+            using (StreamWriter log = File.CreateText(Path.Combine(logDir.FullName, logFile)))
             {
 
                 log.WriteLine(string.Format("Log time: {0}", currentTime.ToString()));
@@ -89,12 +89,12 @@ namespace InterceptorInstallActions
                             if (runKey.GetValue("Agilent VSA SCPI", "").ToString() != string.Empty) { continue; }
                             var configFile = machineConfigFilePath.Replace(lastUserPath, userPath);
                             log.WriteLine(string.Format("User config file {0}", configFile));
-                            FileInfo tempCreateFile = new FileInfo(configFile);
-                            if (!tempCreateFile.Exists)
+                            FileInfo configFileInfo = new FileInfo(configFile);
+                            if (!configFileInfo.Exists)
                             {
-                                if (!Directory.Exists(tempCreateFile.DirectoryName))
+                                if (!Directory.Exists(configFileInfo.DirectoryName))
                                 {
-                                    Directory.CreateDirectory(tempCreateFile.DirectoryName);
+                                    Directory.CreateDirectory(configFileInfo.DirectoryName);
                                 }
                                 log.WriteLine(string.Format("Copy scpi config file from {0}...", machineConfigFilePath));
                                 log.WriteLine(string.Format("To {0}...", configFile));
@@ -219,9 +219,9 @@ namespace InterceptorInstallActions
                             {
                                 //Remove Start Menu shortcuts.
                                 //Start menu
-                                DirectoryInfo cmnStartupDir = new DirectoryInfo(Environment.GetFolderPath(Environment.SpecialFolder.CommonStartMenu));
-                                customActionLogFile.WriteLine("Per installer option, removing startup shortcut from Start menu folder for All Users: " + cmnStartupDir.FullName);
-                                var startMenuShortcutPath = System.IO.Path.Combine(cmnStartupDir.FullName, @"Programs\Agilent Translator Framework");
+                                DirectoryInfo cmnStartMenuDir = new DirectoryInfo(Environment.GetFolderPath(Environment.SpecialFolder.CommonStartMenu));
+                                customActionLogFile.WriteLine("Per installer option, removing startup shortcut from Start menu folder for All Users: " + cmnStartMenuDir.FullName);
+                                var startMenuShortcutPath = System.IO.Path.Combine(cmnStartMenuDir.FullName, @"Programs\Agilent Translator Framework");
                                 if (Directory.Exists(startMenuShortcutPath))
                                 {
                                     customActionLogFile.WriteLine("Folder exists: " + startMenuShortcutPath);
@@ -437,9 +437,9 @@ namespace InterceptorInstallActions
 
                                 DirectoryInfo curUserStartupDir = new DirectoryInfo(Environment.GetFolderPath(Environment.SpecialFolder.Startup));
                                 customActionLogFile.WriteLine("Startup folder for Current User: " + curUserStartupDir.FullName);
-                                string shortcutPathActiveUserProfile = Environment.GetFolderPath(Environment.SpecialFolder.CommonStartup);
-                                customActionLogFile.WriteLine("Startup folder for All Users: " + shortcutPathActiveUserProfile);
-                                var linkPath = System.IO.Path.Combine(shortcutPathActiveUserProfile, "Agilent Translator Framework.lnk");
+                                string cmnStartupPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonStartup);
+                                customActionLogFile.WriteLine("Startup folder for All Users: " + cmnStartupPath);
+                                var linkPath = System.IO.Path.Combine(cmnStartupPath, "Agilent Translator Framework.lnk");
                                 customActionLogFile.WriteLine("Startup shortcut link path: " + linkPath);
                                 shlnk.Save(linkPath);
                                 customActionLogFile.WriteLine(" Created shortcut: " + shlnk.Target + " " + shlnk.Arguments);
